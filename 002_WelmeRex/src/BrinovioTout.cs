@@ -61,7 +61,7 @@ public static partial class BrinovioTout
         try
         {
             foreach (var fichier in Directory.GetFiles(dossier, "*.rvt"))
-                if (!Sauvegarde.IsMatch(fichier)) liste.Add(fichier);
+                if (!Sauvegarde.IsMatch(Path.GetFileName(fichier))) liste.Add(fichier);
             foreach (var sousDossier in Directory.GetDirectories(dossier))
                 if (!Path.GetFileName(sousDossier).EndsWith("_backup", StringComparison.OrdinalIgnoreCase))
                     Chercher(sousDossier, niveau + 1, liste);

@@ -73,7 +73,7 @@ public class ExportTests : Revit
     }
 
     [Fact]
-    public void Sans_module_le_relais_montre_son_echec()
+    public void Le_relais_prend_le_module_du_banc_et_sans_module_montre_son_echec()
     {
         // Le connecteur seul, sans WelmeRex.dll a cote.
         var seul = Path.Combine(Dossier, "seul");
@@ -85,5 +85,11 @@ public class ExportTests : Revit
         Assert.Equal(Result.Failed, Lancer(commande, Ouvrir(Exemple), out _));
         Assert.Contains("[NorvaRia] The add-in could not start:\nModule introuvable", Ecran.ToString());
         Assert.False(File.Exists(Path.Combine(Bureau, "brinovio_exemple.json.gz")));
+
+        // Le module du banc, dans C:\BRINOVIO\module, passe avant celui d'a cote.
+        Directory.CreateDirectory(Path.Combine(@"C:\BRINOVIO", "module"));
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "WelmeRex.dll"), Path.Combine(@"C:\BRINOVIO", "module", "WelmeRex.dll"));
+        Assert.Equal(Result.Succeeded, Lancer(commande, Ouvrir(Exemple), out _));
+        Assert.True(File.Exists(Path.Combine(Bureau, "brinovio_exemple.json.gz")));
     }
 }

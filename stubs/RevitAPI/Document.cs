@@ -243,8 +243,6 @@ public class WorksetId
 public class Workset
 {
     public WorksetId Id { get; } = new(1);
-    public string Name => "Sous-projet 1";
-    public WorksetKind Kind => WorksetKind.UserWorkset;
 }
 
 /// <summary>Un modele partage n'a qu'un sous-projet utilisateur.</summary>

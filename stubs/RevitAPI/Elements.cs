@@ -48,7 +48,6 @@ public class ElementId : IEquatable<ElementId>
 {
     public long Value { get; }
     public ElementId(long valeur) { Value = valeur; }
-    public ElementId(BuiltInCategory categorie) { Value = (long)categorie; }
     public static ElementId InvalidElementId => new(-1);
     public bool Equals(ElementId? autre) => autre is not null && autre.Value == Value;
     public override bool Equals(object? o) => Equals(o as ElementId);
@@ -66,7 +65,7 @@ public class Category
     public string Name { get; }
     public Category? Parent => null;
     public CategoryType CategoryType => CategoryType.Model;
-    internal Category(BuiltInCategory c) { Id = new ElementId(c); Name = c.ToString(); }
+    internal Category(BuiltInCategory c) { Id = new ElementId((long)c); Name = c.ToString(); }
 }
 
 public class Categories : List<Category> { }
@@ -81,7 +80,6 @@ public class ForgeTypeId : IEquatable<ForgeTypeId>
 {
     public string TypeId { get; }
     public ForgeTypeId(string typeId) { TypeId = typeId ?? ""; }
-    public bool Empty() => TypeId.Length == 0;
     public bool Equals(ForgeTypeId? autre) => autre is not null && autre.TypeId == TypeId;
     public override bool Equals(object? o) => Equals(o as ForgeTypeId);
     public override int GetHashCode() => TypeId.GetHashCode();
@@ -219,7 +217,6 @@ public class Element
     internal Solid? Solide;
 
     public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
-    public Document Document => Doc;
     public virtual string Name { get; set; } = "";
     public string UniqueId => Doc.Guid + "-" + Id.Value.ToString("x8");
     public Category? Category => Fichier == null ? null : Doc.Settings.Categories.FirstOrDefault(c => c.Id.Value == (long)Fichier.Categorie);

@@ -1,5 +1,3 @@
-using System.IO.Compression;
-using System.Reflection;
 using System.Runtime.Loader;
 using System.Text.Json;
 using Autodesk.Revit.UI;
@@ -9,12 +7,6 @@ namespace Tests;
 
 public class ExportTests : Revit
 {
-    private static JsonElement Lire(string fichier)
-    {
-        using var gz = new GZipStream(File.OpenRead(fichier), CompressionMode.Decompress);
-        return JsonDocument.Parse(gz).RootElement.Clone();
-    }
-
     [Fact]
     public void CommandeExporter_ecrit_la_geometrie_sur_le_Bureau()
     {

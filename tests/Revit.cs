@@ -1,5 +1,6 @@
 global using Xunit;
-using System.Reflection;
+using System.IO.Compression;
+using System.Text.Json;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
@@ -36,6 +37,13 @@ public abstract class Revit : IDisposable
         var ui = new UIApplication(new Autodesk.Revit.ApplicationServices.Application(langue));
         if (maquette != null) ui.OpenAndActivateDocument(ModelPathUtils.ConvertUserVisiblePathToModelPath(maquette), new OpenOptions(), false);
         return ui;
+    }
+
+    /// <summary>Un export .json.gz, lu.</summary>
+    protected static JsonElement Lire(string fichier)
+    {
+        using var gz = new GZipStream(File.OpenRead(fichier), CompressionMode.Decompress);
+        return JsonDocument.Parse(gz).RootElement.Clone();
     }
 
     protected static Result Lancer(IExternalCommand commande, UIApplication ui, out string message)

@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Autodesk.Revit.DB;
@@ -32,12 +31,6 @@ public class ToutTests : Revit
         new GestionnaireDemandes().Execute(ui);
         Assert.Empty(Directory.GetFiles(Path.Combine(@"C:\BRINOVIO", "demandes")));
         return Directory.GetDirectories(Exports).Single(d => !avant.Contains(d));
-    }
-
-    private static JsonElement Lire(string fichier)
-    {
-        using var gz = new GZipStream(File.OpenRead(fichier), CompressionMode.Decompress);
-        return JsonDocument.Parse(gz).RootElement.Clone();
     }
 
     [Fact]

@@ -67,17 +67,16 @@ public class Document
         e.TypeId = type;
         e.Name = f.Nom ?? f.Type;
         e.Liste.AddRange(f.Parametres.Select(p => new Parameter(p)));
-        XYZ Point(double[] v) => new(v[0], v[1], v[2]);
         if (f.Boite is { } b)
             e.Solide = new Solid(new Transform { Origin = new XYZ(b[0], b[1], b[2]) }, b[3] - b[0], b[4] - b[1], b[5] - b[2]);
         else if (f.Troncon is { } t)
         {
             // La section est centree sur l'axe ; la largeur est horizontale.
-            var axe = Line.CreateBound(Point(t.Depart), Point(t.Fin));
+            var axe = Line.CreateBound(Connector.Point(t.Depart), Connector.Point(t.Fin));
             var x = axe.Direction;
             var y = (Math.Abs(x.Z) < 0.9 ? XYZ.BasisZ : XYZ.BasisX).CrossProduct(x).Normalize();
             var z = x.CrossProduct(y);
-            var repere = new Transform { Origin = Point(t.Depart) - y * (t.Largeur / 2) - z * (t.Hauteur / 2), BasisX = x, BasisY = y, BasisZ = z };
+            var repere = new Transform { Origin = Connector.Point(t.Depart) - y * (t.Largeur / 2) - z * (t.Hauteur / 2), BasisX = x, BasisY = y, BasisZ = z };
             e.Solide = new Solid(repere, axe.Length, t.Largeur, t.Hauteur);
             e.Location = new LocationCurve(axe);
         }

@@ -184,7 +184,7 @@ public class Connector
 {
     private readonly FichierConnecteur _c;
     internal Connector(FichierConnecteur c) { _c = c; }
-    private static XYZ Point(double[] v) => new(v[0], v[1], v[2]);
+    internal static XYZ Point(double[] v) => new(v[0], v[1], v[2]);
     public XYZ Origin => Point(_c.Origine);
     public Transform CoordinateSystem
     {

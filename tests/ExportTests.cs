@@ -77,10 +77,19 @@ public class ExportTests : Revit
         Assert.Equal(Result.Failed, Lancer(commande, Ouvrir(Exemple), out _));
         Assert.Contains("[NorvaRia] The add-in could not start:\nModule introuvable", Ecran.ToString());
         Assert.False(File.Exists(Path.Combine(Bureau, "brinovio_exemple.json.gz")));
+        // Une demande sans module laisse sa trace.
+        Directory.CreateDirectory(Path.Combine(@"C:\BRINOVIO", "demandes"));
+        File.WriteAllText(Path.Combine(@"C:\BRINOVIO", "demandes", "d.txt"), "MONTRER");
+        ((IExternalEventHandler)Activator.CreateInstance(connecteur.GetType("DalneVik.GestionnaireDemandes", true)!)!).Execute(Ouvrir(Exemple));
+        Assert.Contains("Module introuvable", File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(@"C:\BRINOVIO", "exports"), "ECHEC_*_d.txt"))));
 
-        // Le module du banc, dans C:\BRINOVIO\module, passe avant celui d'a cote.
+        // Ce que d'autres deposent sous C:\BRINOVIO ne se charge pas ; le banc de l'utilisateur passe avant le module d'a cote.
         Directory.CreateDirectory(Path.Combine(@"C:\BRINOVIO", "module"));
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "WelmeRex.dll"), Path.Combine(@"C:\BRINOVIO", "module", "WelmeRex.dll"));
+        File.WriteAllText(Path.Combine(@"C:\BRINOVIO", "module", "WelmeRex.dll"), "pas un module");
+        Assert.Equal(Result.Failed, Lancer(commande, Ouvrir(Exemple), out _));
+        var banc = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BRINOVIO", "module");
+        Directory.CreateDirectory(banc);
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "WelmeRex.dll"), Path.Combine(banc, "WelmeRex.dll"));
         Assert.Equal(Result.Succeeded, Lancer(commande, Ouvrir(Exemple), out _));
         Assert.True(File.Exists(Path.Combine(Bureau, "brinovio_exemple.json.gz")));
     }

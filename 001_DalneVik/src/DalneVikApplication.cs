@@ -50,8 +50,9 @@ namespace DalneVik
         // Langue de Revit relevee au demarrage (anglais, francais, allemand, espagnol, italien).
         internal static int _langue;
 
-        /// <summary>Le module : celui du banc (C:\BRINOVIO\module) s'il existe, sinon celui d'a cote (installation).</summary>
-        private static string ModuleBanc => Path.Combine(Racine, "module", "WelmeRex.dll");
+        /// <summary>Le module : celui du banc (%LOCALAPPDATA%\BRINOVIO\module, que seul l'utilisateur remplit) s'il existe,
+        /// sinon celui d'a cote (installation).</summary>
+        private static string ModuleBanc => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BRINOVIO", "module", "WelmeRex.dll");
         private static string ModuleACote => Path.Combine(Path.GetDirectoryName(typeof(DalneVikApplication).Assembly.Location) ?? "", "WelmeRex.dll");
         internal static string Module => File.Exists(ModuleBanc) ? ModuleBanc : ModuleACote;
         internal static string Demandes => Path.Combine(Racine, "demandes");
@@ -198,14 +199,22 @@ namespace DalneVik
             catch (Exception) { }
         }
 
-        /// <summary>Charge le module depuis un fichier, sans le verrouiller, pour que le dossier reste mettable a jour.</summary>
+        private static (string chemin, DateTime date, Assembly module)? _charge;
+
+        /// <summary>Charge le module depuis un fichier, sans le verrouiller, pour que le dossier reste mettable a jour ;
+        /// tant que le fichier ne change pas, le module deja charge sert, et celui qu'il remplace est decharge.</summary>
         internal static Assembly Charger()
         {
             if (!File.Exists(Module)) throw new FileNotFoundException("Module introuvable : " + Module);
+            DateTime date = File.GetLastWriteTimeUtc(Module);
+            if (_charge is { } deja && deja.chemin == Module && deja.date == date) return deja.module;
             byte[] octets = File.ReadAllBytes(Module);
             var charge = new AssemblyLoadContext("WelmeRex-" + DateTime.Now.Ticks, isCollectible: true);
             using var flux = new MemoryStream(octets);
-            return charge.LoadFromStream(flux);
+            Assembly module = charge.LoadFromStream(flux);
+            if (_charge is { } ancien) AssemblyLoadContext.GetLoadContext(ancien.module)?.Unload();
+            _charge = (Module, date, module);
+            return module;
         }
 
         /// <summary>Les commandes du ruban appellent ici ; on charge le module au moment du clic et on lui passe l'appel.</summary>
@@ -271,7 +280,7 @@ namespace DalneVik
                     {
                         string dossier = Path.Combine(DalneVikApplication.Racine, "exports");
                         Directory.CreateDirectory(dossier);
-                        File.WriteAllText(Path.Combine(dossier, "ECHEC_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".txt"), (erreur.InnerException ?? erreur).ToString());
+                        File.WriteAllText(Path.Combine(dossier, "ECHEC_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + "_" + Path.GetFileNameWithoutExtension(fichier) + ".txt"), (erreur.InnerException ?? erreur).ToString());
                     }
                     catch (Exception) { }
                 }

@@ -58,6 +58,20 @@ public class ExportTests : Revit
     }
 
     [Fact]
+    public void Une_piece_illisible_compte_une_erreur_et_le_fichier_reste_entier()
+    {
+        // Le nom du systeme du coude ne se lit pas en texte.
+        var json = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(Exemple))!;
+        json["elements"]![1]!["parametres"]!.AsArray().Add(System.Text.Json.Nodes.JsonNode.Parse("""{ "nom": "Système", "stockage": "String", "valeur": 12, "bip": "RBS_SYSTEM_NAME_PARAM" }"""));
+        File.WriteAllText(Path.Combine(Dossier, "exemple.rvt"), json.ToJsonString());
+        Assert.Equal(Result.Succeeded, Lancer(new CommandeExporter(), Ouvrir(Path.Combine(Dossier, "exemple.rvt")), out _));
+
+        var racine = Lire(Path.Combine(Bureau, "brinovio_exemple.json.gz"));
+        Assert.Equal(new long[] { 101, 103, 201, 301 }, racine.GetProperty("pieces").EnumerateArray().Select(p => p.GetProperty("id").GetInt64()));
+        Assert.Equal(1, racine.GetProperty("bilan").GetProperty("erreurs").GetInt32());
+    }
+
+    [Fact]
     public void Sans_maquette_ouverte_l_export_echoue()
     {
         Assert.Equal(Result.Failed, Lancer(new CommandeExporter(), Ouvrir(), out var message));

@@ -113,9 +113,9 @@ public class ToutTests : Revit
                      "Info -> OK", "Attention -> OK", "Quoi -> fermer", "1 avertissement(s) supprimé(s)", "(élément(s) 102) -> ABSENT de l'export" })
             Assert.Contains(reponse, journal);
         Assert.Equal(4, Lire(Path.Combine(sortie, "brinovio_ancien.json.gz")).GetProperty("bilan").GetProperty("pieces").GetInt32());
-        var copie = Path.Combine(@"C:\BRINOVIO", "maquettes_2025", "ancien_2025.rvt");
+        var copie = Assert.Single(Directory.GetFiles(Path.Combine(@"C:\BRINOVIO", "maquettes_2025"), "ancien_*_2025.rvt"));
         Assert.Equal("2025", BasicFileInfo.Extract(copie).Format);
-        var modifs = File.ReadAllLines(Path.Combine(@"C:\BRINOVIO", "maquettes_2025", "ancien_2025_modifs.txt"));
+        var modifs = File.ReadAllLines(Path.ChangeExtension(copie, null) + "_modifs.txt");
         Assert.Equal(new[] { "Pièces SUPPRIMÉES par Revit (absentes de la copie) : 1", "   102", "Pièces DÉCONNECTÉES (gardées, liaison Revit retirée) : 1", "   301" }, modifs[1..]);
 
         // La fois suivante, la copie sert : plus de fenetres ni d'erreurs, et elle n'est pas reecrite.
@@ -157,15 +157,34 @@ public class ToutTests : Revit
     }
 
     [Fact]
-    public void Une_demande_qui_plante_laisse_ECHEC()
+    public void MONTRER_garde_la_premiere_couleur_et_ne_repond_plus_aux_fenetres_des_demandes_suivantes()
     {
-        // Deux couleurs pour le meme element : la demande ne peut pas etre lue.
-        Directory.CreateDirectory(Path.Combine(@"C:\BRINOVIO", "demandes"));
-        File.WriteAllText(Path.Combine(@"C:\BRINOVIO", "demandes", "d.txt"), "MONTRER\nID 101 ROUGE\nID 101 VERT");
-        new GestionnaireDemandes().Execute(Ouvrir(Exemple));
+        var ui = Ouvrir(Exemple);
+        var montrer = Demander(ui, "MONTRER\nID 101 ROUGE\nID 101 VERT");
+        Assert.Equal(220, ui.ActiveUIDocument!.Document.ActiveView.GetElementOverrides(new ElementId(101)).ProjectionLineColor!.Red);
+        Assert.Contains("1 élément(s) montré(s), 1 coloré(s)", File.ReadAllText(Path.Combine(montrer, "journal.txt")));
 
-        var echec = Assert.Single(Directory.GetFiles(Exports, "ECHEC_*.txt"));
-        Assert.Contains("ArgumentException", File.ReadAllText(echec));
+        // Dans la meme seconde, la demande suivante a son propre dossier, et ses fenetres ne vont qu'a son journal.
+        var liens = Maquette(Path.Combine(Dossier, "liens.rvt"), j => j["dialogues"] = JsonNode.Parse("""[ { "id": "TaskDialog_Unresolved_References", "message": "Liens" } ]"""));
+        var sortie = Demander(ui, liens);
+        Assert.Contains("Liens -> ignorer et continuer", File.ReadAllText(Path.Combine(sortie, "journal.txt")));
+        Assert.DoesNotContain("Liens", File.ReadAllText(Path.Combine(montrer, "journal.txt")));
+    }
+
+    [Fact]
+    public void Deux_maquettes_de_meme_nom_gardent_chacune_leur_copie_et_leur_export()
+    {
+        Maquette(Path.Combine(Bureau, "plan.rvt"), j => j["version"] = "2023");
+        Maquette(Path.Combine(Dossier, "Downloads", "plan.rvt"), j =>
+        {
+            j["version"] = "2023";
+            j["elements"]!.AsArray().RemoveAt(0);
+        });
+        var sortie = Demander(Ouvrir(), "");
+
+        Assert.Equal(2, Directory.GetFiles(Path.Combine(@"C:\BRINOVIO", "maquettes_2025"), "plan_*_2025.rvt").Length);
+        Assert.Equal(5, Lire(Path.Combine(sortie, "brinovio_plan.json.gz")).GetProperty("bilan").GetProperty("pieces").GetInt32());
+        Assert.Equal(4, Lire(Path.Combine(sortie, "brinovio_plan_2.json.gz")).GetProperty("bilan").GetProperty("pieces").GetInt32());
     }
 
     [Fact]

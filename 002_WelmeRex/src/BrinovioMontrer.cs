@@ -26,7 +26,7 @@ public static partial class BrinovioTout
         if (uidoc == null) { noter("   aucune maquette active"); return; }
         var doc = uidoc.Document;
         var trouves = new List<ElementId>();
-        foreach (var id in ids)
+        foreach (var id in ids.Distinct())
         {
             if (doc.GetElement(id) != null) trouves.Add(id);
             else noter($"   ID {id.Value} : absent de la maquette");

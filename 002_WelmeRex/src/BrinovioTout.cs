@@ -7,6 +7,7 @@ using System.Diagnostics;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -73,8 +74,10 @@ public static partial class BrinovioTout
     public static string Executer(UIApplication uiapp, string demande)
     {
         var app = uiapp.Application;
-        // Each run writes to its own folder named by the time to the second.
-        var sortie = Path.Combine(Racine, "exports", DateTime.Now.ToString("yyyyMMdd_HHmmss"));
+        // Each run writes to its own folder named by the time to the second; a later run in the same second adds _2, then _3.
+        var heure = Path.Combine(Racine, "exports", DateTime.Now.ToString("yyyyMMdd_HHmmss"));
+        var sortie = heure;
+        for (var n = 2; Directory.Exists(sortie); n++) sortie = heure + "_" + n;
         Directory.CreateDirectory(sortie);
         var journal = new StringBuilder();
         void Fr(string t)
@@ -105,8 +108,9 @@ public static partial class BrinovioTout
         // Every "ID n" line gives an element, whether or not it carries a colour.
         var ids = Regex.Matches(demande ?? "", @"(?m)^\s*ID\s+(\d+)")  // éléments demandés par « ID n »
             .Select(m => new ElementId(long.Parse(m.Groups[1].Value))).ToList();
+        // For an element given two colours, the first line counts.
         var couleurs = Regex.Matches(demande ?? "", @"(?m)^\s*ID\s+(\d+)\s+(ROUGE|VERT|BLEU|ORANGE)")
-            .ToDictionary(m => long.Parse(m.Groups[1].Value), m => m.Groups[2].Value.ToUpperInvariant());
+            .DistinctBy(m => long.Parse(m.Groups[1].Value)).ToDictionary(m => long.Parse(m.Groups[1].Value), m => m.Groups[2].Value.ToUpperInvariant());
         if (ouvrir) Fr("OUVRIR pour regarder (pas d'export)");
         // COUTURE must stand alone on its line.
         var couture = Regex.IsMatch(demande ?? "", @"(?m)^\s*COUTURE\s*$", RegexOptions.IgnoreCase);
@@ -123,11 +127,14 @@ public static partial class BrinovioTout
         {
             try { Montrer(uiapp, ids, Fr, couleurs); }
             catch (Exception e) { Fr($"   ÉCHEC {e.GetType().Name} : {e.Message}"); }
+            finally { uiapp.DialogBoxShowing -= dialogue; app.FailuresProcessing -= erreurs; }
             Fr("FIN montrer");
             File.WriteAllText(Path.Combine(sortie, "FINI.txt"), "montrer");
             return "montrer";
         }
 
+        // Two models of one name from two folders keep a file each: the second adds _2, the third _3.
+        var noms = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         // Une maquette déjà ouverte — en général dans ce Revit-ci — se prend dans le Document vivant : la rouvrir
         // « depuis son dossier » fige le Revit où le calcul est passé.
         try
@@ -178,17 +185,20 @@ public static partial class BrinovioTout
                             doc = app.OpenDocumentFile(ModelPathUtils.ConvertUserVisiblePathToModelPath(fichieraLire), avecAudit);
                         }
                     }
+                    var nom = Nettoyer(Path.GetFileNameWithoutExtension(chemin));
+                    var fois = noms[nom] = noms.GetValueOrDefault(nom) + 1;
+                    if (fois > 1) nom += "_" + fois;
                     // An IFC request replaces the .json.gz export for every model.
                     if (domaineIfc != null)
                     {
-                        ExporterIfc(doc, domaineIfc, sortie, Nettoyer(Path.GetFileNameWithoutExtension(chemin)) + "_" + domaineIfc.ToLowerInvariant(), Fr);
+                        ExporterIfc(doc, domaineIfc, sortie, nom + "_" + domaineIfc.ToLowerInvariant(), Fr);
                         faits++;
                         // A copy is saved only when the document came from the user's original. A
                         // live document or one read from the copy is never saved again.
                         if (!ouverte && !utiliserCopie) EnregistrerCopie(app, doc, chemin, copie, Fr, supprimes, deconnectes);
                         continue;
                     }
-                    var maquetteSortie = Path.Combine(sortie, "brinovio_" + Nettoyer(Path.GetFileNameWithoutExtension(chemin)) + (couture ? "__faces_cousues" : "") + ".json.gz");
+                    var maquetteSortie = Path.Combine(sortie, "brinovio_" + nom + (couture ? "__faces_cousues" : "") + ".json.gz");
                     var bilan = WelmeRexCommand.Exporter(app, doc, decoupage, maquetteSortie);
                     Fr($"   OK {bilan.Pieces} pièces, {bilan.Triangles:N0} triangles, {bilan.Secondes:F0} s, "
                        + $"sans géométrie {bilan.SansGeometrie}, erreurs {bilan.Erreurs} -> {Path.GetFileName(maquetteSortie)}");
@@ -284,8 +294,10 @@ public static partial class BrinovioTout
     /// <summary>La copie de travail d'une maquette dans la version de ce Revit, sous C:\BRINOVIO\maquettes_&lt;version&gt;.</summary>
     private static string Copie(string chemin, string version)
     {
-        // For plan.rvt under version V this gives C:\BRINOVIO\maquettes_V\plan_V.rvt.
-        return Path.Combine(Racine, "maquettes_" + version, Path.GetFileNameWithoutExtension(chemin) + "_" + version + ".rvt");
+        // For plan.rvt under version V this gives C:\BRINOVIO\maquettes_V\plan_XXXXXXXX_V.rvt, where XXXXXXXX is drawn
+        // from the model's folder, so two plan.rvt from two folders each keep their own copy.
+        var dossier = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Path.GetDirectoryName(Path.GetFullPath(chemin))!.ToUpperInvariant())), 0, 4);
+        return Path.Combine(Racine, "maquettes_" + version, Path.GetFileNameWithoutExtension(chemin) + "_" + dossier + "_" + version + ".rvt");
     }
 
     /// <summary>Enregistre la copie ouverte de la maquette de l'utilisateur dans la version courante de Revit

@@ -173,7 +173,10 @@ public class WelmeRexCommand : IExternalCommand
                 // Elements without triangles are counted but not written.
                 if (s.Triangles.Count == 0) { bilan.SansGeometrie++; continue; }
 
-                EcrirePiece(w, doc, e, s);
+                // The piece is written to a buffer first, so a read that throws part-way adds nothing to the file.
+                using var tampon = new MemoryStream();
+                using (var wp = new Utf8JsonWriter(tampon)) EcrirePiece(wp, doc, e, s);
+                w.WriteRawValue(tampon.ToArray(), true);
                 bilan.Pieces++;
                 bilan.Replis += s.Replis;
                 bilan.Triangles += s.Triangles.Count / 3;

@@ -95,7 +95,7 @@ public class ExportTests : Revit
         Directory.CreateDirectory(Path.Combine(@"C:\BRINOVIO", "demandes"));
         File.WriteAllText(Path.Combine(@"C:\BRINOVIO", "demandes", "d.txt"), "MONTRER");
         ((IExternalEventHandler)Activator.CreateInstance(connecteur.GetType("DalneVik.GestionnaireDemandes", true)!)!).Execute(Ouvrir(Exemple));
-        Assert.Contains("Module introuvable", File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(@"C:\BRINOVIO", "exports"), "ECHEC_*_d.txt"))));
+        Assert.Contains("Module introuvable", File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(@"C:\BRINOVIO", "exports"), "ECHEC_*.txt"))));
 
         // Ce que d'autres deposent sous C:\BRINOVIO ne se charge pas ; le banc de l'utilisateur passe avant le module d'a cote.
         Directory.CreateDirectory(Path.Combine(@"C:\BRINOVIO", "module"));

@@ -205,15 +205,16 @@ namespace DalneVik
         /// tant que le fichier ne change pas, le module deja charge sert, et celui qu'il remplace est decharge.</summary>
         internal static Assembly Charger()
         {
-            if (!File.Exists(Module)) throw new FileNotFoundException("Module introuvable : " + Module);
-            DateTime date = File.GetLastWriteTimeUtc(Module);
-            if (_charge is { } deja && deja.chemin == Module && deja.date == date) return deja.module;
-            byte[] octets = File.ReadAllBytes(Module);
+            string chemin = Module;
+            if (!File.Exists(chemin)) throw new FileNotFoundException("Module introuvable : " + chemin);
+            DateTime date = File.GetLastWriteTimeUtc(chemin);
+            if (_charge is { } deja && deja.chemin == chemin && deja.date == date) return deja.module;
+            byte[] octets = File.ReadAllBytes(chemin);
             var charge = new AssemblyLoadContext("WelmeRex-" + DateTime.Now.Ticks, isCollectible: true);
             using var flux = new MemoryStream(octets);
             Assembly module = charge.LoadFromStream(flux);
             if (_charge is { } ancien) AssemblyLoadContext.GetLoadContext(ancien.module)?.Unload();
-            _charge = (Module, date, module);
+            _charge = (chemin, date, module);
             return module;
         }
 

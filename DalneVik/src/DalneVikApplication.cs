@@ -17,7 +17,6 @@ using Autodesk.Windows;
 using RibbonButton = Autodesk.Windows.RibbonButton;
 using RibbonControl = Autodesk.Windows.RibbonControl;
 using RibbonItem = Autodesk.Windows.RibbonItem;
-using RibbonItemCollection = Autodesk.Windows.RibbonItemCollection;
 using RibbonItemSize = Autodesk.Windows.RibbonItemSize;
 using RibbonPanel = Autodesk.Revit.UI.RibbonPanel;
 using RibbonTab = Autodesk.Windows.RibbonTab;
@@ -146,7 +145,7 @@ namespace DalneVik
             return Result.Succeeded;
         }
 
-        private static void Bouton(RibbonPanel panneau, string nom, string texte, System.Type commande, string aide, string icone)
+        private static void Bouton(RibbonPanel panneau, string nom, string texte, Type commande, string aide, string icone)
         {
             var bouton = new PushButtonData(nom, texte, Assembly.GetExecutingAssembly().Location, commande.FullName)
             {
@@ -177,8 +176,6 @@ namespace DalneVik
                         foreach (RibbonItem dejaLa in panneau.Source.Items)
                             if (dejaLa.Id == "BrinovioRobot") return;
 
-                        RibbonItemCollection items = panneau.Source.Items;
-                        int premier = 0;
                         var robot = new RibbonButton
                         {
                             Id = "BrinovioRobot",
@@ -191,7 +188,7 @@ namespace DalneVik
                             ToolTip = "norvaria.com",
                             CommandHandler = new OuvrirLeSite(),
                         };
-                        items.Insert(premier, robot);
+                        panneau.Source.Items.Insert(0, robot);
                         return;
                     }
                 }
@@ -265,14 +262,14 @@ namespace DalneVik
 
             foreach (string fichier in fichiers)
             {
-                string jeton = "";
-                try { jeton = File.ReadAllText(fichier); File.Delete(fichier); }
+                string demande = "";
+                try { demande = File.ReadAllText(fichier); File.Delete(fichier); }
                 catch (Exception) { continue; }
                 try
                 {
-                    Type? porte = DalneVikApplication.Charger().GetType("WelmeRex.BrinovioTout", true);
-                    porte!.GetMethod("Executer", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)!
-                        .Invoke(null, [app, jeton]);
+                    Type? tout = DalneVikApplication.Charger().GetType("WelmeRex.BrinovioTout", true);
+                    tout!.GetMethod("Executer", BindingFlags.Public | BindingFlags.Static)!
+                        .Invoke(null, [app, demande]);
                 }
                 catch (Exception erreur)
                 {

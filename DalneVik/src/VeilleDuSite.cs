@@ -72,7 +72,7 @@ namespace DalneVik
 
         private static void Boucle(ExternalEvent evenement)
         {
-            using var client = new System.Net.Http.HttpClient(new HttpClientHandler { DefaultProxyCredentials = CredentialCache.DefaultCredentials })
+            using var client = new HttpClient(new HttpClientHandler { DefaultProxyCredentials = CredentialCache.DefaultCredentials })
             {
                 Timeout = TimeSpan.FromSeconds(60),
             };
@@ -85,7 +85,7 @@ namespace DalneVik
                 { Thread.Sleep(10000); continue; }
                 try
                 {
-                    var req = new HttpRequestMessage(System.Net.Http.HttpMethod.Get, Site() + "/api/revit/demandes?attente=20");
+                    var req = new HttpRequestMessage(HttpMethod.Get, Site() + "/api/revit/demandes?attente=20");
                     req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", cle);
                     using HttpResponseMessage rep = client.Send(req);
                     if (rep.StatusCode == HttpStatusCode.Unauthorized) { cleRefusee = cle; continue; }

@@ -80,7 +80,7 @@ public static partial class BrinovioTout
         for (var n = 2; Directory.Exists(sortie); n++) sortie = heure + "_" + n;
         Directory.CreateDirectory(sortie);
         var journal = new StringBuilder();
-        void Fr(string t)
+        void Noter(string t)
         {
             journal.AppendLine(DateTime.Now.ToString("HH:mm:ss") + "  " + t);
             // The whole journal is rewritten after every line, so a crash inside Revit still
@@ -88,14 +88,14 @@ public static partial class BrinovioTout
             try { File.WriteAllText(Path.Combine(sortie, "journal.txt"), journal.ToString()); } catch { }
         }
         var maquettes = Maquettes(demande);
-        Fr($"{maquettes.Count} maquette(s) : " + string.Join(" ; ", maquettes.Select(Path.GetFileName)));
-        Fr("module : " + typeof(BrinovioTout).Assembly.GetName().Version + ", fichier version 4");
+        Noter($"{maquettes.Count} maquette(s) : " + string.Join(" ; ", maquettes.Select(Path.GetFileName)));
+        Noter("module : " + typeof(BrinovioTout).Assembly.GetName().Version + ", fichier version 4");
         // These two lists are filled by the failure handler while a model is open and cleared
         // before each model.
         var supprimes = new List<long>();                             // éléments effacés pour résoudre une erreur
         var deconnectes = new List<long>();                           // gardés, mais retire leur liaison Revit
-        EventHandler<DialogBoxShowingEventArgs> dialogue = (_, e) => Repondre(e, Fr);
-        EventHandler<FailuresProcessingEventArgs> erreurs = (_, e) => RepondreAuxErreurs(e, Fr, supprimes, deconnectes);
+        EventHandler<DialogBoxShowingEventArgs> dialogue = (_, e) => Repondre(e, Noter);
+        EventHandler<FailuresProcessingEventArgs> erreurs = (_, e) => RepondreAuxErreurs(e, Noter, supprimes, deconnectes);
         // The handlers are attached before any model opens, so dialogs and errors raised during
         // opening are already answered.
         uiapp.DialogBoxShowing += dialogue;
@@ -111,24 +111,24 @@ public static partial class BrinovioTout
         // For an element given two colours, the first line counts.
         var couleurs = Regex.Matches(demande ?? "", @"(?m)^\s*ID\s+(\d+)\s+(ROUGE|VERT|BLEU|ORANGE)")
             .DistinctBy(m => long.Parse(m.Groups[1].Value)).ToDictionary(m => long.Parse(m.Groups[1].Value), m => m.Groups[2].Value.ToUpperInvariant());
-        if (ouvrir) Fr("OUVRIR pour regarder (pas d'export)");
+        if (ouvrir) Noter("OUVRIR pour regarder (pas d'export)");
         // COUTURE must stand alone on its line.
         var couture = Regex.IsMatch(demande ?? "", @"(?m)^\s*COUTURE\s*$", RegexOptions.IgnoreCase);
         var decoupage = couture ? Decoupage.FacesCousues : Decoupage.Faces;
-        if (couture) Fr("découpage : faces cousues");
+        if (couture) Noter("découpage : faces cousues");
         // Only the first IFC line is used.
         var ifc = Regex.Match(demande ?? "", @"(?m)^\s*IFC\s+(VENTILATION|HYDRAULIQUE|TOUT)\s*$", RegexOptions.IgnoreCase);
         var domaineIfc = ifc.Success ? ifc.Groups[1].Value.ToUpperInvariant() : null;
-        if (domaineIfc != null) Fr("export IFC de Revit : " + domaineIfc);
+        if (domaineIfc != null) Noter("export IFC de Revit : " + domaineIfc);
 
         // MONTRER acts on what is already open and returns before the export loop, so no model is
         // opened or exported.
         if ((demande ?? "").TrimStart().StartsWith("MONTRER", StringComparison.OrdinalIgnoreCase))
         {
-            try { Montrer(uiapp, ids, Fr, couleurs); }
-            catch (Exception e) { Fr($"   ÉCHEC {e.GetType().Name} : {e.Message}"); }
+            try { Montrer(uiapp, ids, Noter, couleurs); }
+            catch (Exception e) { Noter($"   ÉCHEC {e.GetType().Name} : {e.Message}"); }
             finally { uiapp.DialogBoxShowing -= dialogue; app.FailuresProcessing -= erreurs; }
-            Fr("FIN montrer");
+            Noter("FIN montrer");
             File.WriteAllText(Path.Combine(sortie, "FINI.txt"), "montrer");
             return "montrer";
         }
@@ -145,7 +145,7 @@ public static partial class BrinovioTout
                 var ouverte = false;
                 try
                 {
-                    Fr("OUVRE " + chemin);
+                    Noter("OUVRE " + chemin);
                     supprimes.Clear();
                     deconnectes.Clear();
                     // A model already open is used live rather than reopened.
@@ -155,17 +155,17 @@ public static partial class BrinovioTout
                     // The upgraded copy is read only when the model is not open and the copy is at
                     // least as recent as the original. A newer original forces a fresh upgrade.
                     var utiliserCopie = !ouverte && File.Exists(copie) && File.GetLastWriteTime(copie) >= File.GetLastWriteTime(chemin);
-                    var fichieraLire = utiliserCopie ? copie : chemin;
-                    if (utiliserCopie) Fr("   copie " + app.VersionNumber + " : " + copie);
+                    var fichierALire = utiliserCopie ? copie : chemin;
+                    if (utiliserCopie) Noter("   copie " + app.VersionNumber + " : " + copie);
 
                     // OUVRIR leaves the model open and active for viewing. It counts as done, and
                     // because ouverte is set it is not closed afterwards.
                     if (ouvrir)
                     {
-                        doc = uiapp.OpenAndActivateDocument(ModelPathUtils.ConvertUserVisiblePathToModelPath(fichieraLire),
-                            Options(fichieraLire, Fr), false).Document;
+                        doc = uiapp.OpenAndActivateDocument(ModelPathUtils.ConvertUserVisiblePathToModelPath(fichierALire),
+                            Options(fichierALire, Noter), false).Document;
                         ouverte = true;
-                        Montrer(uiapp, ids, Fr, couleurs);
+                        Montrer(uiapp, ids, Noter, couleurs);
                         faits++;
                         continue;
                     }
@@ -173,16 +173,16 @@ public static partial class BrinovioTout
                     {
                         try
                         {
-                            doc = app.OpenDocumentFile(ModelPathUtils.ConvertUserVisiblePathToModelPath(fichieraLire), Options(fichieraLire, Fr));
+                            doc = app.OpenDocumentFile(ModelPathUtils.ConvertUserVisiblePathToModelPath(fichierALire), Options(fichierALire, Noter));
                         }
                         catch (Autodesk.Revit.Exceptions.CorruptModelException)
                         {
                             // A model refused as corrupt is tried once more with Audit on. A
                             // second failure falls through to the ÉCHEC line.
-                            Fr("   Revit demande un audit : nouvel essai avec l'option Audit");
-                            var avecAudit = Options(fichieraLire, Fr);
+                            Noter("   Revit demande un audit : nouvel essai avec l'option Audit");
+                            var avecAudit = Options(fichierALire, Noter);
                             avecAudit.Audit = true;
-                            doc = app.OpenDocumentFile(ModelPathUtils.ConvertUserVisiblePathToModelPath(fichieraLire), avecAudit);
+                            doc = app.OpenDocumentFile(ModelPathUtils.ConvertUserVisiblePathToModelPath(fichierALire), avecAudit);
                         }
                     }
                     var nom = Nettoyer(Path.GetFileNameWithoutExtension(chemin));
@@ -191,32 +191,32 @@ public static partial class BrinovioTout
                     // An IFC request replaces the .json.gz export for every model.
                     if (domaineIfc != null)
                     {
-                        ExporterIfc(doc, domaineIfc, sortie, nom + "_" + domaineIfc.ToLowerInvariant(), Fr);
+                        ExporterIfc(doc, domaineIfc, sortie, nom + "_" + domaineIfc.ToLowerInvariant(), Noter);
                         faits++;
                         // A copy is saved only when the document came from the user's original. A
                         // live document or one read from the copy is never saved again.
-                        if (!ouverte && !utiliserCopie) EnregistrerCopie(app, doc, chemin, copie, Fr, supprimes, deconnectes);
+                        if (!ouverte && !utiliserCopie) EnregistrerCopie(app, doc, chemin, copie, Noter, supprimes, deconnectes);
                         continue;
                     }
                     var maquetteSortie = Path.Combine(sortie, "brinovio_" + nom + (couture ? "__faces_cousues" : "") + ".json.gz");
                     var bilan = WelmeRexCommand.Exporter(app, doc, decoupage, maquetteSortie);
-                    Fr($"   OK {bilan.Pieces} pièces, {bilan.Triangles:N0} triangles, {bilan.Secondes:F0} s, "
+                    Noter($"   OK {bilan.Pieces} pièces, {bilan.Triangles:N0} triangles, {bilan.Secondes:F0} s, "
                        + $"sans géométrie {bilan.SansGeometrie}, erreurs {bilan.Erreurs} -> {Path.GetFileName(maquetteSortie)}");
-                    if (couture) Fr($"   couture : {bilan.PointsSoudes} points soudés, {bilan.PointsAPlat} mis à plat, {bilan.AretesCoupees} arêtes recoupées");
+                    if (couture) Noter($"   couture : {bilan.PointsSoudes} points soudés, {bilan.PointsAPlat} mis à plat, {bilan.AretesCoupees} arêtes recoupées");
                     faits++;
-                    if (!ouverte && !utiliserCopie) EnregistrerCopie(app, doc, chemin, copie, Fr, supprimes, deconnectes);
+                    if (!ouverte && !utiliserCopie) EnregistrerCopie(app, doc, chemin, copie, Noter, supprimes, deconnectes);
                 }
-                catch (Exception e) { Fr($"   ÉCHEC {e.GetType().Name} : {e.Message}"); manques++; }
+                catch (Exception e) { Noter($"   ÉCHEC {e.GetType().Name} : {e.Message}"); manques++; }
                 finally
                 {
                     // jamais de SaveAs sur le fichier ouvert : une copie de travail est réécrite si besoin
-                    if (doc != null && !ouverte) { try { doc.Close(false); Fr("   fermée sans enregistrer"); } catch (Exception e) { Fr("   fermeture : " + e.Message); } }
+                    if (doc != null && !ouverte) { try { doc.Close(false); Noter("   fermée sans enregistrer"); } catch (Exception e) { Noter("   fermeture : " + e.Message); } }
                 }
             }
         }
         finally { uiapp.DialogBoxShowing -= dialogue; app.FailuresProcessing -= erreurs; }
         var resume = $"{faits} exportée(s), {manques} échec(s). Dossier : {sortie}";
-        Fr("FIN " + resume);
+        Noter("FIN " + resume);
         File.WriteAllText(Path.Combine(sortie, "FINI.txt"), resume);
         return resume;
     }

@@ -80,7 +80,7 @@ namespace WelmeRex
             var obtenir = Bouton("BoutonObtenir", "relier_compte");
             var coller = Bouton("BoutonColler", "coller_une_cle");
             var valider = Bouton("BoutonValider", "valider");
-            var copierCle = Bouton("BoutonCopier", "copier_demande");
+            var copierDemande = Bouton("BoutonCopier", "copier_demande");
             var connecteur = Bouton("BoutonConnecteur", "installer_connecteur");
             var verifier = Bouton("BoutonVerifier", "verifier_court");
             var changer = Bouton("BoutonChanger", "changer_cle");
@@ -154,12 +154,12 @@ namespace WelmeRex
                     }
                     else
                     {
-                        string l = !e.SiteJoint ? Textes.T("site_ko", e.Erreur)
+                        string raison = !e.SiteJoint ? Textes.T("site_ko", e.Erreur)
                                  : !e.CleValable ? Textes.T("cle_ko", e.Erreur)
                                  : Textes.T("ecoute_ko");
                         // Orange when only the connector is missing, red when the site or the key
                         // fails.
-                        Habillage.Etat(f, e.SiteJoint && e.CleValable ? Habillage.Orange : Habillage.Rouge, "!", Textes.T("etat_probleme"), l);
+                        Habillage.Etat(f, e.SiteJoint && e.CleValable ? Habillage.Orange : Habillage.Rouge, "!", Textes.T("etat_probleme"), raison);
                         // La clé peut être valable sans que le connecteur écoute : dans ce
                         // cas on ne demande pas une nouvelle clé.
                         Habillage.Voir(f, "PanneauCle", e.SiteJoint && !e.CleValable);
@@ -243,16 +243,16 @@ namespace WelmeRex
             {
                 string cle = "";
                 // A clipboard read failure leaves an empty string, so Lier opens manual entry.
-                try { cle = System.Windows.Clipboard.GetText(); } catch (Exception) { }
+                try { cle = Clipboard.GetText(); } catch (Exception) { }
                 await Lier(cle);
             };
             valider.Click += async (sender, e) => await Lier(saisie.Text);
             saisie.KeyDown += async (sender, e) =>
             {
-                if (e.Key == System.Windows.Input.Key.Enter) await Lier(saisie.Text);
+                if (e.Key == Key.Enter) await Lier(saisie.Text);
             };
 
-            copierCle.Click += (sender, e) =>
+            copierDemande.Click += (sender, e) =>
             {
                 // With no connector code, nothing is copied and no feedback is shown.
                 if (code.Length == 0) return;

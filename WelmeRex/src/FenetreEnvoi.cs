@@ -55,10 +55,10 @@ namespace WelmeRex
             {
                 pleine.BeginAnimation(UIElement.OpacityProperty, null);
                 Habillage.Voir(f, "Barre", false);
-                Habillage.Etat(f, "#B03A2E", "!", Textes.T("envoi_rate"), raison);
+                Habillage.Etat(f, Habillage.Rouge, "!", Textes.T("envoi_rate"), raison);
             }
 
-            Habillage.Etat(f, "#C9C5BC", "…", Textes.T("envoi_export"), null);
+            Habillage.Etat(f, Habillage.Gris, "…", Textes.T("envoi_export"), null);
             f.Show();
             // The window has to be drawn before the export below, which runs on this thread and
             // keeps it busy.
@@ -72,14 +72,14 @@ namespace WelmeRex
                 return;
             }
 
-            BrinovioEnvoi.Export x = BrinovioEnvoi.Exporter(app);
-            if (x.Erreur is not null)
+            BrinovioEnvoi.Export export = BrinovioEnvoi.Exporter(app);
+            if (export.Erreur is not null)
             {
-                EtatErreur(x.Erreur);
+                EtatErreur(export.Erreur);
                 return;
             }
 
-            string detail = Textes.T("pieces_minutes", x.Pieces, x.Mo.ToString("F0"));
+            string detail = Textes.T("pieces_mo", export.Pieces, export.Mo.ToString("F0"));
 
             void Progression(string phase, double part)
             {
@@ -92,13 +92,13 @@ namespace WelmeRex
                         // A part above 1 is capped at 1. For example, a part of 0.42 on a
                         // 300-pixel bar gives a width of 126.
                         pleine.Width = Math.Max(0, barre.ActualWidth * Math.Min(1.0, part));
-                        Habillage.Etat(f, "#C9C5BC", "…", Textes.T("envoi_envoi") + $"  {part * 100:F0} %", detail);
+                        Habillage.Etat(f, Habillage.Gris, "…", Textes.T("envoi_envoi") + $"  {part * 100:F0} %", detail);
                         return;
                     }
                     // Any phase other than "envoi" fills the bar and pulses it without end, until
                     // the success or error state stops the animation.
                     pleine.Width = barre.ActualWidth;
-                    Habillage.Etat(f, "#C9C5BC", "…", Textes.T("envoi_prepa"), detail);
+                    Habillage.Etat(f, Habillage.Gris, "…", Textes.T("envoi_prepa"), detail);
                     pleine.BeginAnimation(UIElement.OpacityProperty,
                         new System.Windows.Media.Animation.DoubleAnimation(1.0, 0.35, TimeSpan.FromSeconds(0.8))
                         {
@@ -108,7 +108,7 @@ namespace WelmeRex
                 }));
             }
 
-            Habillage.Etat(f, "#C9C5BC", "…", Textes.T("envoi_envoi"), detail);
+            Habillage.Etat(f, Habillage.Gris, "…", Textes.T("envoi_envoi"), detail);
 
             // Everything from the upload onwards runs off the UI thread, so the window stays
             // responsive.
@@ -116,13 +116,13 @@ namespace WelmeRex
             {
                 try
                 {
-                    BrinovioEnvoi.Resultat r = BrinovioEnvoi.Transmettre(site, cle, null, x.Chemin, Progression);
+                    BrinovioEnvoi.Resultat r = BrinovioEnvoi.Transmettre(site, cle, null, export.Chemin, Progression);
                     BrinovioEnvoi.Noter("envoyé : " + r.Lien);
                     f.Dispatcher.BeginInvoke(new Action(() =>
                     {
                         pleine.BeginAnimation(UIElement.OpacityProperty, null);
                         Habillage.Voir(f, "Barre", false);
-                        Habillage.Etat(f, "#2F8A5E", "✓", Textes.T("envoi_pret"), Textes.T("envoi_pret_sous", r.Nom ?? x.Titre));
+                        Habillage.Etat(f, Habillage.Vert, "✓", Textes.T("envoi_pret"), Textes.T("envoi_pret_sous", r.Nom ?? export.Titre));
                         Habillage.Voir(f, "Actions", true);
                         // The Open and AI handlers are attached only after a successful send, so
                         // the Actions panel has nothing to act on before then.
@@ -154,7 +154,7 @@ namespace WelmeRex
                 {
                     // The exported file is deleted whether the send succeeds or fails. A failed
                     // delete is ignored so that it cannot replace the state already shown.
-                    try { File.Delete(x.Chemin); } catch (Exception) { }
+                    try { File.Delete(export.Chemin); } catch (Exception) { }
                 }
             });
         }

@@ -140,16 +140,14 @@ namespace WelmeRex
             var fenetre = (Window)XamlReader.Parse(xaml.Replace('\'', '"'));
             // Icone returns null when the resource is missing or unreadable, which leaves the logo
             // blank instead of failing.
-            var logo = (Image)fenetre.FindName("Logo");
-            logo.Source = Icone();
+            ((Image)fenetre.FindName("Logo")).Source = Icone();
             ((TextBlock)fenetre.FindName("SousMarque")).Text = Textes.T("pour_revit");
 
             // Une fenêtre sans bordure ne peut plus se déplacer toute seule : on la
             // déplace depuis son bandeau.
-            var entete = (FrameworkElement)fenetre.FindName("Entete");
             // DragMove throws InvalidOperationException if the left button is already released
             // when it runs. The catch keeps a quick click on the banner harmless.
-            entete.MouseLeftButtonDown += (sender, e) =>
+            ((FrameworkElement)fenetre.FindName("Entete")).MouseLeftButtonDown += (sender, e) =>
             {
                 try { fenetre.DragMove(); }
                 catch (Exception) { /* un clic trop rapide ne compte pas pour un déplacement */ }
@@ -185,16 +183,16 @@ namespace WelmeRex
         /// </summary>
         public static T El<T>(Window f, string nom) where T : class { return f.FindName(nom) as T; }
 
-        public static System.Windows.Media.Brush Pinceau(string couleur)
+        public static Brush Pinceau(string couleur)
         {
             // Accepts "#RRGGBB" strings such as the constants above. A malformed string throws.
-            return (System.Windows.Media.Brush)new BrushConverter().ConvertFromString(couleur);
+            return (Brush)new BrushConverter().ConvertFromString(couleur);
         }
 
         /// <summary>Pastille de statut + deux lignes.</summary>
         public static void Etat(Window f, string couleur, string signe, string titre, string sous)
         {
-            ((Ellipse)El<Ellipse>(f, "Pastille")).Fill = Pinceau(couleur);
+            El<Ellipse>(f, "Pastille").Fill = Pinceau(couleur);
             // Works only on windows from Construire, which carry the status block.
             El<TextBlock>(f, "Signe").Text = signe;
             El<TextBlock>(f, "EtatTitre").Text = titre;
@@ -251,7 +249,7 @@ namespace WelmeRex
         {
             // The clipboard can be held open by another process, which makes SetText throw. That
             // case is reported as false.
-            try { System.Windows.Clipboard.SetText(texte); return true; }
+            try { Clipboard.SetText(texte); return true; }
             catch (Exception) { return false; }
         }
     }

@@ -275,7 +275,7 @@ namespace WelmeRex
                 "Analiza este modelo con NorvaRia: {0}",
                 "Analizza questo modello con NorvaRia: {0}",
             },
-            ["pieces_minutes"] = new[] { "{0} elements · {1} MB", "{0} pièces · {1} Mo", "{0} Elemente · {1} MB", "{0} elementos · {1} MB", "{0} elementi · {1} MB" },
+            ["pieces_mo"] = new[] { "{0} elements · {1} MB", "{0} pièces · {1} Mo", "{0} Elemente · {1} MB", "{0} elementos · {1} MB", "{0} elementi · {1} MB" },
         };
 
         /// <summary>Fixe la langue d'après celle de Revit.</summary>

@@ -337,7 +337,7 @@ public class WelmeRexCommand : IExternalCommand
         }
 
         var faces = new List<int[]>();
-        var avecCouture = new List<(XYZ Origine, XYZ Normale, HashSet<int> Points)>();
+        var facesPlanes = new List<(XYZ Origine, XYZ Normale, HashSet<int> Points)>();
         foreach (Face face in solide.Faces)
         {
             // A face that fails to triangulate is skipped. The remaining faces of the solid are
@@ -347,23 +347,23 @@ public class WelmeRexCommand : IExternalCommand
 
             // This holds only the points of triangles that were kept, so degenerate triangles move
             // nothing onto a plane.
-            var aCouvrir = new HashSet<int>();   // points de la face
+            var pointsFace = new HashSet<int>();   // points de la face
             for (int i = 0; i < m.NumTriangles; i++)
             {
                 var mt = m.get_Triangle(i);
                 int a = Point(t.OfPoint(mt.get_Vertex(0)));
                 int b = Point(t.OfPoint(mt.get_Vertex(1)));
                 int c = Point(t.OfPoint(mt.get_Vertex(2)));
-                if (a != b && b != c && a != c) { faces.Add(new[] { a, b, c }); aCouvrir.Add(a); aCouvrir.Add(b); aCouvrir.Add(c); }
+                if (a != b && b != c && a != c) { faces.Add(new[] { a, b, c }); pointsFace.Add(a); pointsFace.Add(b); pointsFace.Add(c); }
             }
             if (face is PlanarFace pf)
-                avecCouture.Add((t.OfPoint(pf.Origin), t.OfVector(pf.FaceNormal).Normalize(), aCouvrir));
+                facesPlanes.Add((t.OfPoint(pf.Origin), t.OfVector(pf.FaceNormal).Normalize(), pointsFace));
         }
 
         // Les points d'une face plane qui s'en écartent de moins de la tolérance sont
         // rabattus sur son plan.
-        foreach (var (o, n, avec) in avecCouture)
-            foreach (int k in avec)
+        foreach (var (o, n, points) in facesPlanes)
+            foreach (int k in points)
             {
                 // d is the signed distance from the face plane. Subtracting n·d projects the point
                 // onto that plane.
@@ -391,8 +391,8 @@ public class WelmeRexCommand : IExternalCommand
             bool change = false;
             foreach (var tri in faces)
             {
-                int[]? vu = null;
-                for (int i = 0; i < 3 && vu == null; i++)
+                int[]? coupe = null;
+                for (int i = 0; i < 3 && coupe == null; i++)
                 {
                     int a = tri[i], b = tri[(i + 1) % 3], c = tri[(i + 2) % 3];
                     var clef = a < b ? (a, b) : (b, a);
@@ -425,9 +425,9 @@ public class WelmeRexCommand : IExternalCommand
                     foreach (var (_, k) in dedans) { suite.Add(new[] { amont, k, c }); amont = k; }
                     suite.Add(new[] { amont, b, c });
                     s.AretesCoupees++;
-                    vu = tri;
+                    coupe = tri;
                 }
-                if (vu == null) suite.Add(tri);
+                if (coupe == null) suite.Add(tri);
                 else change = true;
             }
 
@@ -516,7 +516,7 @@ public class WelmeRexCommand : IExternalCommand
         try
         {
             if (e is MEPCurve lineaire) connecteurs = lineaire.ConnectorManager?.Connectors;
-            else if (e is FamilyInstance symbole) connecteurs = symbole.MEPModel?.ConnectorManager?.Connectors;
+            else if (e is FamilyInstance instance) connecteurs = instance.MEPModel?.ConnectorManager?.Connectors;
         }
         catch (Exception) { connecteurs = null; }
 

@@ -7,9 +7,9 @@ using Autodesk.Revit.UI;
 
 namespace WelmeRex;
 
-// <summary>
-// Le banc de NorvaRia : la même géométrie, quatre fois, avec quatre manières de la découper en triangles.
-// </summary>
+/// <summary>
+/// Le banc de NorvaRia : la même géométrie, quatre fois, avec quatre manières de la découper en triangles.
+/// </summary>
 internal sealed class Decoupage
 {
     public string? Nom;
@@ -62,7 +62,7 @@ internal sealed class Decoupage
         }
 
         // trois finesses : précision, densité, angle externe minimal entre triangles.
-        (double precision, double densite, double anglue)? f = type switch
+        (double precision, double densite, double angle)? f = type switch
         {
             PartType.Elbow => (0.84, 0.40, 1.25),
             PartType.Tee => (0.84, 0.30, 1.0),
@@ -79,7 +79,7 @@ internal sealed class Decoupage
             c.Accuracy = f.Value.precision;
             c.LevelOfDetail = f.Value.densite;
             c.MinAngleInTriangle = 0.13;
-            c.MinExternalAngleBetweenTriangles = f.Value.anglue;
+            c.MinExternalAngleBetweenTriangles = f.Value.angle;
             return c;
         }
         catch (Exception)

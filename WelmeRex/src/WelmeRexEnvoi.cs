@@ -14,7 +14,7 @@ using Autodesk.Revit.UI;
 
 namespace WelmeRex;
 
-// <summary>L'envoi vers norvaria.com. La clé de l'extension reste sur l'ordinateur.</summary>
+/// <summary>L'envoi vers norvaria.com. La clé de l'extension reste sur l'ordinateur.</summary>
 public static class BrinovioEnvoi
 {
     public const string SiteParDefaut = "https://norvaria.com";
@@ -71,7 +71,7 @@ public static class BrinovioEnvoi
         catch (Exception e) { Noter("ouvrir " + adresse + " : " + e.Message); }
     }
 
-    // <summary>ce que sait le site de la clé et de ce poste</summary>
+    /// <summary>ce que sait le site de la clé et de ce poste</summary>
     public sealed class EtatConnexion
     {
         public bool SiteJoint;   // le site a répondu
@@ -83,7 +83,7 @@ public static class BrinovioEnvoi
         public int? Secondes;        // secondes depuis la dernière veille
     }
 
-    // <summary>Lit l'état de la connexion sur le site. Le délai reste court.</summary>
+    /// <summary>Lit l'état de la connexion sur le site. Le délai reste court.</summary>
     public static async Task<EtatConnexion> LireEtat(string cle)
     {
         var e = new EtatConnexion();
@@ -106,17 +106,17 @@ public static class BrinovioEnvoi
             // detail".
             var j = Json(rep);
             e.CleValable = true;
-            e.Email = j.TryGetProperty("email", out var ml) ? ml.GetString() : "";
-            e.Code = j.TryGetProperty("code", out var cl) ? cl.GetString() : "";
-            e.Ecoute = j.TryGetProperty("revit_en_veille", out var vl) && vl.ValueKind == JsonValueKind.True;
-            if (j.TryGetProperty("secondes_depuis_veille", out var sl) && sl.ValueKind == JsonValueKind.Number)
-                e.Secondes = sl.GetInt32();
+            e.Email = j.TryGetProperty("email", out var email) ? email.GetString() : "";
+            e.Code = j.TryGetProperty("code", out var code) ? code.GetString() : "";
+            e.Ecoute = j.TryGetProperty("revit_en_veille", out var veille) && veille.ValueKind == JsonValueKind.True;
+            if (j.TryGetProperty("secondes_depuis_veille", out var secondes) && secondes.ValueKind == JsonValueKind.Number)
+                e.Secondes = secondes.GetInt32();
         }
         catch (Exception ex) { e.Erreur = ex.InnerException?.Message ?? ex.Message; }
         return e;
     }
 
-    // <summary>Un identifiant de liaison aléatoire, que le site relie ensuite à la clé du titulaire.</summary>
+    /// <summary>Un identifiant de liaison aléatoire, que le site relie ensuite à la clé du titulaire.</summary>
     public static string NouvelleLiaison()
     {
         // 24 random bytes give 32 base64 characters with no padding. + and / are swapped for
@@ -141,7 +141,7 @@ public static class BrinovioEnvoi
         catch (Exception) { return ("attente", null); }
     }
 
-    // <summary>Exporte la maquette ouverte vers un fichier temporaire.</summary>
+    /// <summary>Exporte la maquette ouverte vers un fichier temporaire.</summary>
     public sealed class Export
     {
         public string? Chemin, Titre, Erreur;
@@ -168,8 +168,8 @@ public static class BrinovioEnvoi
         return export;
     }
 
-    // <summary>Une demande de l'IA : exporte la maquette active et la livre en arrière-plan.
-    // Si l'export échoue, le site apprend le refus au lieu d'attendre.</summary>
+    /// <summary>Une demande de l'IA : exporte la maquette active et la livre en arrière-plan.
+    /// Si l'export échoue, le site apprend le refus au lieu d'attendre.</summary>
     public static string? Envoyer(UIApplication app, string? jetonDepot)
     {
         Textes.Choisir(app.Application.Language);
@@ -228,8 +228,8 @@ public static class BrinovioEnvoi
 
     public sealed class Resultat { public string? Lien, JetonIa, Nom; }
 
-    // <summary>Envoie le fichier par tranches, chacune relancée jusqu'à trois fois, puis demande au site de l'assembler
-    // et attend, au plus une demi-heure, le lien de la maquette déposée.</summary>
+    /// <summary>Envoie le fichier par tranches, chacune relancée jusqu'à trois fois, puis demande au site de l'assembler
+    /// et attend, au plus une demi-heure, le lien de la maquette déposée.</summary>
     public static Resultat Transmettre(string site, string cle, string? jetonDepot, string chemin, Action<string, double>? avance)
     {
         // Only this request carries the key; every later request carries the session cookie
@@ -295,7 +295,7 @@ public static class BrinovioEnvoi
         try
         {
             using var c = Client(site, cle);
-            var corps = new System.Net.Http.StringContent(JsonSerializer.Serialize(new { message }), Encoding.UTF8, "application/json");
+            var corps = new StringContent(JsonSerializer.Serialize(new { message }), Encoding.UTF8, "application/json");
             // Revit waits at most 15 s; the server's answer is not examined.
             c.PostAsync(site + "/api/revit/demandes/" + jetonDepot + "/refus", corps).Wait(15000);
         }
@@ -303,7 +303,7 @@ public static class BrinovioEnvoi
     }
 }
 
-// <summary>Envoie la maquette ouverte. La clé ne sort jamais de cette machine.</summary>
+/// <summary>Envoie la maquette ouverte. La clé ne sort jamais de cette machine.</summary>
 [Transaction(TransactionMode.ReadOnly)]
 public class BrinovioEnvoyerCommand : IExternalCommand
 {
@@ -315,7 +315,7 @@ public class BrinovioEnvoyerCommand : IExternalCommand
     }
 }
 
-// <summary>Ouvre la fenêtre de connexion de ce poste à norvaria.com.</summary>
+/// <summary>Ouvre la fenêtre de connexion de ce poste à norvaria.com.</summary>
 [Transaction(TransactionMode.ReadOnly)]
 public class BrinovioCleCommand : IExternalCommand
 {
